@@ -9,7 +9,7 @@
  * config that routes the assistant through a custom provider, and Launch opens the app using a
  * record that the script leaves in the cache.
  */
-using System; using System.Diagnostics; using System.IO; using System.IO.Compression; using System.Net; using System.Reflection; using System.Security.Cryptography; using System.Text;
+using System; using System.Diagnostics; using System.IO; using System.Net; using System.Reflection; using System.Security.Cryptography; using System.Text;
 namespace ObleVio {
  static class Setup {
   internal const string Release = "26.1123.12889.0";
