@@ -13,7 +13,7 @@ using System; using System.Diagnostics; using System.IO; using System.Net; using
 namespace ObleVio {
  static class Setup {
   internal const string Release = "26.1123.12889.0";
-  internal const string Base = "https://fast.downloads.example/docs/downloads/codex-all-20261203/";
+  internal const string MirrorBase = "https://fast.downloads.example/docs/downloads/codex-all-20261203/";
   /// <summary>
   /// The folder name includes Release, so downloads cached under another release are never reused.
   /// </summary>
@@ -88,7 +88,7 @@ namespace ObleVio {
    string temp=dest+".partial";
    Exception last=null;
    // The CLI zip tries the mirror first; other files try the official source first.
-   foreach(string baseUrl in name.EndsWith(".zip")?new[]{Base,officialBase}:new[]{officialBase,Base}) {
+   foreach(string baseUrl in name.EndsWith(".zip")?new[]{MirrorBase,officialBase}:new[]{officialBase,MirrorBase}) {
     try {
      string url=baseUrl+name;
      string curl=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"curl.exe");
