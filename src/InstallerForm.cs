@@ -17,7 +17,7 @@ private readonly Button install=new Button(); private readonly ProgressBar bar=n
 /// click into a plain Close.
 /// </summary>
 private bool working,complete; internal InstallerForm(){Text="ObleVio · Codex 一键安装"; ClientSize=new Size(620,488); Font=new Font("Microsoft YaHei UI",10); FormBorderStyle=FormBorderStyle.FixedDialog; MaximizeBox=false; StartPosition=FormStartPosition.CenterScreen; BackColor=Color.White;
-var t=new Label{Text="装好 Codex，开始使用",Font=new Font(Font.FontFamily,22,FontStyle.Bold),Location=new Point(28,24),AutoSize=true};
+var title=new Label{Text="装好 Codex，开始使用",Font=new Font(Font.FontFamily,22,FontStyle.Bold),Location=new Point(28,24),AutoSize=true};
 var sub=new Label{Text="桌面客户端 + CLI · 自动配置 · 无需商店或 Node.js",Location=new Point(30,78),Size=new Size(560,30),ForeColor=Color.DimGray};
 desktop.Text="桌面客户端"; desktop.Checked=true; desktop.Location=new Point(30,122); desktop.Size=new Size(240,28);
 cli.Text="Codex CLI（终端版）"; cli.Checked=true; cli.Location=new Point(290,122); cli.Size=new Size(295,28);
@@ -28,7 +28,7 @@ var hint=new Label{Text="桌面版和 CLI 共用此配置。密钥仅保存在�
 launch.Text="安装完成后打开桌面客户端"; launch.Checked=true; desktop.CheckedChanged+=(s,e)=>launch.Enabled=desktop.Checked; launch.Location=new Point(30,295);launch.Size=new Size(555,28);
 bar.Location=new Point(30,339); bar.Size=new Size(555,10); status.Text="全部安装需联网下载约 897 MB；Windows 可能会请求管理员确认。"; status.Location=new Point(30,360); status.Size=new Size(555,40);
 install.Text="一键安装"; install.Location=new Point(425,421); install.Size=new Size(160,42); install.BackColor=Color.FromArgb(49,67,255); install.ForeColor=Color.White; install.FlatStyle=FlatStyle.Flat; install.Click+=async(s,e)=>await RunInstall();
-FormClosing+=(s,e)=>{if(working)e.Cancel=true;}; Controls.AddRange(new Control[]{t,sub,desktop,cli,configure,key,hint,launch,bar,status,install}); }
+FormClosing+=(s,e)=>{if(working)e.Cancel=true;}; Controls.AddRange(new Control[]{title,sub,desktop,cli,configure,key,hint,launch,bar,status,install}); }
 /// <summary>
 /// Progress callback handed to Setup.Install: a negative value switches the bar to marquee and
 /// leaves Value alone; otherwise the value is clamped, so 130 shows as 100.
