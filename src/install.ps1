@@ -35,17 +35,16 @@ try {
  }
  if ($Cli) {
   $step = '安装 CLI'
-  $zip = Get-Item (Join-Path $Cache 'codex-x86_64-pc-windows-msvc.exe.zip'); $command = ($zip.Name -split '-')[0]
-  $out = Join-Path $Cache 'cli'; Expand-Archive -Path $zip.FullName -DestinationPath $out -Force
+  $out = Join-Path $Cache 'cli'; Expand-Archive -Path (Join-Path $Cache 'codex-x86_64-pc-windows-msvc.exe.zip') -DestinationPath $out -Force
   $exe = Get-ChildItem -Path $out -Filter *.exe -Recurse | Select-Object -First 1
   if (-not $exe) { throw 'CLI 压缩包中没有可执行文件。' }
-  $bin = Join-Path $env:LOCALAPPDATA 'ObleVio\bin'; New-Item -ItemType Directory -Path $bin -Force | Out-Null
-  Copy-Item -Path $exe.FullName -Destination (Join-Path $bin "$command.exe") -Force
+  $bin = Join-Path $env:LOCALAPPDATA 'ObleVio\bin'; New-Item -ItemType Directory -Path $bin -Force | Out-Null; $codex = Join-Path $bin 'codex.exe'
+  Copy-Item -Path $exe.FullName -Destination $codex -Force
   $step = '将 CLI 加入 PATH'
   $path = [Environment]::GetEnvironmentVariable('Path', 'User')
   if (-not (@($path -split ';') -contains $bin)) { [Environment]::SetEnvironmentVariable('Path', (@($path, $bin) | Where-Object { $_ }) -join ';', 'User') }
   $step = '创建 CLI 快捷方式'
-  $s = $shell.CreateShortcut((Join-Path $desk 'Codex CLI.lnk')); $s.TargetPath = 'powershell.exe'; $s.Arguments = "-NoExit -Command `"& '$(Join-Path $bin "$command.exe")'`""; $s.WorkingDirectory = $env:USERPROFILE; $s.Save()
+  $s = $shell.CreateShortcut((Join-Path $desk 'Codex CLI.lnk')); $s.TargetPath = 'powershell.exe'; $s.Arguments = "-NoExit -Command `"& '$codex'`""; $s.WorkingDirectory = $env:USERPROFILE; $s.Save()
  }
  Set-Content -Path (Join-Path $Cache 'install-complete.txt') -Value 'ok' -Encoding UTF8
  exit 0
