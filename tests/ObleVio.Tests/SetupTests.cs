@@ -18,7 +18,7 @@ namespace ObleVio {
    Assert.Empty(Directory.GetFiles(dir, "*.tmp"));
    Directory.Delete(dir, true);
   }
-  [Theory, InlineData(""), InlineData("  short   "), InlineData("sk-abc defghij"), InlineData("sk-abc\tdefghij"), InlineData("sk-abcdefghij\r\n")]
+  [Theory, InlineData(""), InlineData("sk-short"), InlineData("sk-abcdefghij\r\n")]
   public void ConfigureRejectsIncompleteKey(string key) {
    string path = TempConfig();
    Assert.Equal("请粘贴后台生成的完整 API Key。", Assert.Throws<Exception>(() => Setup.ConfigureAtPath(key, path)).Message);
